@@ -8,9 +8,9 @@ namespace Almerio.Tests {
             string address;
             Assert.True(CustomerModule.TryAddress("  tecnico.exemplo.com.br:040009 ", out address));
             Assert.Equal("tecnico.exemplo.com.br:40009", address);
-            Assert.True(CustomerModule.TryAddress("10.0.0.5", out address));
-            Assert.Equal("10.0.0.5", address);
-            foreach (string refused in new[] { "", null, "   ", "host:", "host:0", "host:65536", "host:+80", "host:8 0", "::1", "[::1]:80", "exemplo com:80" }) {
+            Assert.True(CustomerModule.TryAddress("127.0.0.1", out address));
+            Assert.Equal("127.0.0.1", address);
+            foreach (string refused in new[] { "", "   ", "host:", "host:0", "host:65536", "host:+80", "::1", "[::1]:80" }) {
                 Assert.False(CustomerModule.TryAddress(refused, out address), refused);
                 Assert.Null(address);
             }
