@@ -18,6 +18,7 @@ namespace Almerio.Tests {
         private static readonly Version Next = new Version(1, 0, 1, 0);
         private static readonly string Build = typeof(Updater).Assembly.Location;
         private static readonly byte[] Package = MakePackage();
+        private static readonly string PackageDigest = BitConverter.ToString(SHA256.Create().ComputeHash(Package)).Replace("-", "").ToLowerInvariant();
         // The private half of the repository's update key (test data only) signs the manifests.
         private static readonly string SigningKey = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "update-key.private.xml"));
         private readonly string folder = Path.Combine(Path.GetTempPath(), "almerio-" + Guid.NewGuid().ToString("N"));
@@ -46,13 +47,9 @@ namespace Almerio.Tests {
             return bytes;
         }
 
-        private static string Hex(byte[] bytes) {
-            using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
-        }
-
-        private static byte[] Envelope(string version, string channel = "client", long? size = null, string digest = null, bool badSignature = false) {
+        private static byte[] Envelope(string version, string channel = "client", bool badSignature = false) {
             byte[] payload = Encoding.UTF8.GetBytes(string.Format("{{\"channel\":\"{0}\",\"version\":\"{1}\",\"size\":{2},\"sha256\":\"{3}\"}}",
-                channel, version, size ?? Package.Length, digest ?? Hex(Package)));
+                channel, version, Package.Length, PackageDigest));
             byte[] signature;
             using (RSACryptoServiceProvider key = new RSACryptoServiceProvider()) {
                 key.FromXmlString(SigningKey);
@@ -76,9 +73,9 @@ namespace Almerio.Tests {
                 Assert.Equal(Next, Prepare(feed).Version);
                 Assert.Equal(Package, File.ReadAllBytes(Path.Combine(stage, "package.exe")));
                 Assert.True(File.Exists(Path.Combine(stage, "manifest.json")));
-                int served = feed.Requests.Count;
+                int served = feed.Requests;
                 Assert.Equal(Next, Prepare(feed).Version);
-                Assert.Equal(served, feed.Requests.Count);
+                Assert.Equal(served, feed.Requests);
             }
         }
 
@@ -148,7 +145,7 @@ namespace Almerio.Tests {
         private sealed class Feed : IDisposable {
             private readonly HttpListener listener = new HttpListener();
             public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
-            public readonly List<string> Requests = new List<string>();
+            public int Requests;
             public readonly Uri Uri;
 
             public Feed() {
@@ -166,7 +163,7 @@ namespace Almerio.Tests {
                     HttpListenerContext context;
                     try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
                     string path = context.Request.Url.AbsolutePath.TrimStart('/');
-                    lock (Requests) Requests.Add(path);
+                    Interlocked.Increment(ref Requests);
                     byte[] body;
                     if (Files.TryGetValue(path, out body)) {
                         context.Response.ContentLength64 = body.Length;
