@@ -92,7 +92,7 @@ namespace EvroMex {
                 // touching the stage at the same time. Leftover helpers are removed, and an
                 // already staged package that still verifies is reused instead of downloaded
                 // again.
-                if (Directory.Exists(stage)) using (FileStream staleOwnerLock = OpenStage()) {
+                if (Directory.Exists(stage)) using (FileStream owner = OpenStage()) {
                     foreach (string stale in Directory.GetFiles(stage, "apply-*.exe", SearchOption.TopDirectoryOnly)) TryDelete(stale);
                     Release pending = Ready();
                     if (pending != null) return pending;
@@ -102,7 +102,7 @@ namespace EvroMex {
                 using (MemoryStream manifest = new MemoryStream()) {
                     // A missing manifest (404) means nothing to install; the manifest is capped at
                     // 16 KB, the same limit Ready uses when reading it back.
-                    if (!await FetchAsync(http, new Uri(latest, "manifest.json"), manifest, 16 * 1024, linked.Token).ConfigureAwait(false)) return null;
+                    if (!await FetchAsync(http, new Uri(latest, "manifest.json"), manifest, Release.ManifestLimit, linked.Token).ConfigureAwait(false)) return null;
                     byte[] envelope = manifest.ToArray();
                     release = Release.Verify(envelope, channel, Current);
                     if (release == null) return null;
@@ -169,7 +169,7 @@ namespace EvroMex {
             try {
                 // Any missing file, oversized manifest or failed verification gives null, so a
                 // damaged stage just causes a new download.
-                if (!File.Exists(PendingPackage) || !File.Exists(PendingManifest) || new FileInfo(PendingManifest).Length > 16 * 1024) return null;
+                if (!File.Exists(PendingPackage) || !File.Exists(PendingManifest) || new FileInfo(PendingManifest).Length > Release.ManifestLimit) return null;
                 Release release = Release.Verify(File.ReadAllBytes(PendingManifest), channel, Current);
                 if (release != null) release.VerifyPackage(PendingPackage);
                 return release;
