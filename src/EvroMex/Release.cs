@@ -42,16 +42,16 @@ namespace EvroMex {
                     throw new CryptographicException("Assinatura da atualização inválida.");
             }
 
-            var envelopeValue = serializer.Deserialize<Dictionary<string, object>>(
+            var notice = serializer.Deserialize<Dictionary<string, object>>(
                 utf8.GetString(payload));
-            string sha = envelopeValue["sha256"] as string;
+            string sha = notice["sha256"] as string;
             Version found; long size;
             // A missing key in the signed payload throws KeyNotFoundException rather than
             // InvalidDataException.
-            if (envelopeValue["channel"] as string != channel ||
-                !Version.TryParse(envelopeValue["version"] as string, out found) ||
+            if (notice["channel"] as string != channel ||
+                !Version.TryParse(notice["version"] as string, out found) ||
                 found.Revision < 0 ||
-                !long.TryParse(Convert.ToString(envelopeValue["size"],
+                !long.TryParse(Convert.ToString(notice["size"],
                     CultureInfo.InvariantCulture), NumberStyles.None,
                     CultureInfo.InvariantCulture, out size) ||
                 size < 1 || size > PackageLimit || !DigestFormat.IsMatch(sha ?? ""))
