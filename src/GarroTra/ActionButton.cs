@@ -22,13 +22,13 @@ namespace GarroTra {
         protected override void OnPaint(PaintEventArgs args){
             // Below 2 pixels the inset rounded path would be empty, so painting is skipped.
             if(this.Width<2||this.Height<2)return;
-            Color physicalBase=this.Enabled?(soft?Color.FromArgb(96,222,245):Theme.Accent):Theme.Surface;
-            Color physicalLight=this.Enabled?(soft?Color.FromArgb(156,241,255):Color.FromArgb(96,231,252)):Theme.Surface;
-            if(this.Enabled&&hovered)physicalLight=ControlPaint.Light(physicalLight,0.20F);
+            Color baseColor=this.Enabled?(soft?Color.FromArgb(96,222,245):Theme.Accent):Theme.Surface;
+            Color lightColor=this.Enabled?(soft?Color.FromArgb(156,241,255):Color.FromArgb(96,231,252)):Theme.Surface;
+            if(this.Enabled&&hovered)lightColor=ControlPaint.Light(lightColor,0.20F);
             // Clearing with the parent color makes the corners outside the rounded shape blend
             // with the background.
             args.Graphics.Clear(Parent.BackColor); args.Graphics.SmoothingMode=SmoothingMode.AntiAlias;
-            using(GraphicsPath path=Theme.Rounded(new Rectangle(0,0,Width-1,Height-1),4))using(LinearGradientBrush fill=new LinearGradientBrush(ClientRectangle,physicalLight,physicalBase,LinearGradientMode.Vertical))using(Pen border=new Pen(this.Enabled?Color.FromArgb(22,138,176):Theme.Line)){args.Graphics.FillPath(fill,path);args.Graphics.DrawPath(border,path);}
+            using(GraphicsPath path=Theme.Rounded(new Rectangle(0,0,Width-1,Height-1),4))using(LinearGradientBrush fill=new LinearGradientBrush(ClientRectangle,lightColor,baseColor,LinearGradientMode.Vertical))using(Pen border=new Pen(this.Enabled?Color.FromArgb(22,138,176):Theme.Line)){args.Graphics.FillPath(fill,path);args.Graphics.DrawPath(border,path);}
             TextRenderer.DrawText(args.Graphics,Text,Font,Rectangle.Inflate(ClientRectangle,-6,-3),this.Enabled?Theme.Ink:Theme.Muted,TextFormatFlags.EndEllipsis|TextFormatFlags.HorizontalCenter|TextFormatFlags.NoPrefix|TextFormatFlags.SingleLine|TextFormatFlags.VerticalCenter);
             // The focus rectangle is drawn only when Windows has focus cues enabled, for example
             // after keyboard navigation.
