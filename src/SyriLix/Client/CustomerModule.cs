@@ -47,6 +47,6 @@ namespace SyriLix.Client {
         /// <summary>
         /// Compares uppercase hex without dashes, the form BitConverter produces.
         /// </summary>
-        private static bool MatchesPayload(Stream stream) { using (SHA256 sha256 = SHA256.Create()) { string value = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", ""); return string.Equals(value, Sha256, StringComparison.Ordinal); } }
+        private static bool MatchesPayload(Stream stream) { using (SHA256 hash = SHA256.Create()) { string value = BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", ""); return string.Equals(value, Sha256, StringComparison.Ordinal); } }
     }
 }
